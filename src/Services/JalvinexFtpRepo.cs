@@ -20,7 +20,7 @@ namespace DeviceFinder2.Services;
 /// </summary>
 public static class JalvinexFtpRepo
 {
-    private const string Host = "downloads.example";
+    public static string Host { get; set; } = "downloads.example";
     private const string User = "<ftp-user>";
     private const string Password = "<ftp-password>";
 

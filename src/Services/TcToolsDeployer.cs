@@ -197,7 +197,7 @@ public static class TcToolsDeployer
     }
 
     /// <summary>Esegue un passo e ne scrive comando e output nel log.</summary>
-    private static (int Exit, string Output) Step(
+    internal static (int Exit, string Output) Step(
         SudoSession sudo, StringBuilder log, string command, TimeSpan timeout)
     {
         log.AppendLine($"$ {command}");

@@ -110,7 +110,7 @@ public partial class MainWindow : Window
         // The changelog is told whether first-run setup ran in this start.
         if (vm.ChangelogToShow.Count > 0)
             await new ChangelogDialog(vm.ChangelogToShow,
-                firstRunSetup: vm.NeedsFirstRunSetup).ShowDialog(this);
+                isFirstRun: vm.NeedsFirstRunSetup).ShowDialog(this);
 
         // Remember the release even when no changelog was shown.
         vm.MarkChangelogSeen();

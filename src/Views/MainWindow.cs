@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -15,7 +16,7 @@ using CommunityToolkit.Mvvm.Input;
 using DeviceFinder2.Converters;
 using DeviceFinder2.Services;
 using DeviceFinder2.ViewModels;
-using ScottPlot;
+using DeviceFinder2.Views.Controls;
 
 namespace DeviceFinder2.Views;
 
@@ -39,7 +40,7 @@ public partial class MainWindow : Window
 			VerticalAlignment = VerticalAlignment.Center
 		};
 		// Two-way, so a tick reaches the row and the row's undo clears the box again.
-		checkBox.Bind(ToggleButton.IsCheckedProperty, new Binding("IsChecked") { Mode = BindingMode.TwoWay });
+		checkBox.Bind(ToggleButton.IsCheckedProperty, new Binding("IsSelected") { Mode = BindingMode.TwoWay });
 		return checkBox;
 	}
 
@@ -74,5 +75,29 @@ public partial class MetricsFileRow : ObservableObject
 		// false, which passes, so it cannot loop.
 		if (value && !File.CanDelete)
 			IsChecked = false;
+	}
+}
+
+public partial class MainWindow
+{
+	public static readonly IDataTemplate CheckCellTemplate = new FuncDataTemplate<object>((_, _) => BuildCheckCell());
+	public static readonly IDataTemplate RecordingCellTemplate = new FuncDataTemplate<object>((_, _) => BuildRecordingCell());
+
+	private SortFilterHeader[] SortHeaders => new[]
+	{
+		RecHeader, NameHeader, IpHeader, MacHeader, OsHeader, RtcHeader, DiskHeader, WriteHeader, EmmcHeader, RamHeader,
+	};
+
+	private void OnSortRequested(object? sender, string sort)
+	{
+		if (DataContext is not MainViewModel vm) return;
+		vm.SetSort(sort);
+		foreach (var header in SortHeaders) header.ActiveSort = sort;
+	}
+
+	private void OnFilterChanged(object? sender, string key)
+	{
+		if (sender is SortFilterHeader header && DataContext is MainViewModel vm)
+			vm.SetFilter(key, header.Filter);
 	}
 }

@@ -7,7 +7,6 @@ using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Media.Immutable;
 using DeviceFinder2.ViewModels;
-using DeviceFinder2.Modules;
 
 namespace DeviceFinder2.Views;
 
