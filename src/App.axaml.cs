@@ -16,6 +16,7 @@ public partial class App : Application
         {
             var vm = new MainViewModel();
             desktop.MainWindow = new MainWindow { DataContext = vm };
+            vm.StartDiscovery();
             desktop.Exit += (_, _) => vm.Dispose();
         }
         base.OnFrameworkInitializationCompleted();

@@ -1,0 +1,123 @@
+using System.Text.Json.Nodes;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using DeviceFinder2.Models;
+using DeviceFinder2.Services;
+using DeviceFinder2.ViewModels;
+using DeviceFinder2.Views;
+
+namespace DeviceFinder2.Tests;
+
+/// <summary>The main window's own jobs: layout kept across starts, reset, the hidden Jalvinex tab, the grid's sort and filter.</summary>
+public class MainWindowTests
+{
+    private static (MainWindow Window, MainViewModel Vm) Open()
+    {
+        var vm = new MainViewModel();
+        var window = new MainWindow { DataContext = vm };
+        window.Show();
+        TestEnv.WaitUntil(() => false, 0.3);
+        return (window, vm);
+    }
+
+    [AvaloniaFact]
+    public void Closing_saves_column_widths_geometry_and_log_panel_and_the_next_start_restores_them()
+    {
+        TestEnv.FreshConfig();
+        var (window, vm) = Open();
+        var grid = window.FindControl<DataGrid>("DeviceGrid")!;
+        Assert.Equal(11, grid.Columns.Count);
+        grid.Columns[2].Width = new DataGridLength(222);   // "name"
+        window.Width = 1111;
+        vm.LogPanel.IsExpanded = true;
+        vm.LogPanel.PanelHeight = 250;
+        vm.LogPanel.Tags.Single(t => t.Name == "Diag").IsEnabled = false;
+        TestEnv.WaitUntil(() => false, 0.3);
+        window.Close();
+        vm.Dispose();
+
+        var saved = JsonNode.Parse(File.ReadAllText(AppPaths.ConfigFile))!;
+        Assert.Equal(222, saved["ColumnWidths"]!["name"]!.GetValue<double>());
+        Assert.Equal(1111, saved["WindowWidth"]!.GetValue<double>());
+        Assert.True(saved["LogPanelExpanded"]!.GetValue<bool>());
+        Assert.Equal("Diag", saved["LogHiddenTags"]![0]!.GetValue<string>());
+
+        var (again, vm2) = Open();
+        Assert.Equal(222, again.FindControl<DataGrid>("DeviceGrid")!.Columns[2].Width.Value);
+        Assert.Equal(1111, again.Width);
+        Assert.Equal(250, vm2.LogPanel.PanelHeight);
+        Assert.False(vm2.LogPanel.Tags.Single(t => t.Name == "Diag").IsEnabled);
+        again.Close();
+        vm2.Dispose();
+    }
+
+    [AvaloniaFact]
+    public void A_run_of_taps_on_the_header_button_shows_the_Sel_column_and_Blocca_hides_it()
+    {
+        TestEnv.FreshConfig();
+        var (window, vm) = Open();
+        var sel = window.FindControl<DataGrid>("DeviceGrid")!.Columns[0];
+        Assert.False(sel.IsVisible);
+
+        for (int i = 0; i < 4; i++) vm.UnlockTapCommand.Execute(null);
+        Assert.False(vm.Jalvinex.IsUnlocked);
+        vm.UnlockTapCommand.Execute(null);
+        Assert.True(vm.Jalvinex.IsUnlocked);
+        Assert.True(sel.IsVisible);
+
+        vm.Jalvinex.LockCommand.Execute(null);
+        Assert.False(sel.IsVisible);
+        // After a lock a new run starts from the beginning.
+        for (int i = 0; i < 4; i++) vm.UnlockTapCommand.Execute(null);
+        Assert.False(vm.Jalvinex.IsUnlocked);
+        window.Close();
+        vm.Dispose();
+    }
+
+    [AvaloniaFact]
+    public void Reset_configuration_backs_up_both_files_and_restores_the_shipped_defaults()
+    {
+        TestEnv.FreshConfig(edit: j => j["TableFontSize"] = 20);
+        using var vm = new MainViewModel();
+        File.WriteAllText(AppPaths.FamiliesFile, "{\"Families\":[]}");
+        Assert.Equal(20, vm.SshSettings.TableFontSize);
+
+        vm.ResetConfigToDefault();
+
+        Assert.Equal(12, vm.SshSettings.TableFontSize);
+        Assert.Equal(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Resources", "families.default.json")),
+            File.ReadAllText(AppPaths.FamiliesFile));
+        var backups = Directory.GetFiles(AppPaths.BackupsDir).Select(Path.GetFileName).ToList();
+        Assert.Contains(backups, b => b!.StartsWith("config.json.reset-"));
+        Assert.Contains(backups, b => b!.StartsWith("families.json.reset-"));
+        Assert.Contains("\"TableFontSize\": 20", File.ReadAllText(Directory.GetFiles(AppPaths.BackupsDir, "config.json.*")[0]));
+    }
+
+    [AvaloniaFact]
+    public void The_grid_sorts_numbers_as_numbers_and_filters_each_column_with_FilterMatcher()
+    {
+        TestEnv.FreshConfig();
+        using var vm = new MainViewModel();
+        Device Make(string name, string ip, string status) => new()
+        {
+            Name = name, Ip = ip, Mac = "AA:" + name, Metrics = DeviceMetrics.Parse(status), LastSeen = DateTime.Now,
+        };
+        vm.MergeScan(new[]
+        {
+            Make("beta", "10.0.0.10", "D=900MB"), Make("alpha", "10.0.0.9", "D=2GB"), Make("gamma", "10.0.0.100", "D=50MB"),
+        }, DateTime.Now);
+
+        Assert.Equal(new[] { "alpha", "beta", "gamma" }, vm.VisibleDevices.Select(d => d.Name));
+        vm.SetSort("ip:asc");
+        Assert.Equal(new[] { "alpha", "beta", "gamma" }, vm.VisibleDevices.Select(d => d.Name));
+        vm.SetSort("disk:desc");
+        Assert.Equal(new[] { "alpha", "beta", "gamma" }, vm.VisibleDevices.Select(d => d.Name));
+
+        vm.SetFilter("name", "!a*a");
+        Assert.Equal(new[] { "beta" }, vm.VisibleDevices.Select(d => d.Name));
+        vm.SetFilter("name", null);
+        vm.SetFilter("ip", "re:\\.1\\d*$");
+        Assert.Equal(new[] { "beta", "gamma" }, vm.VisibleDevices.Select(d => d.Name));
+        Assert.Equal("2 of 3 devices shown", vm.DeviceCountText);
+    }
+}
