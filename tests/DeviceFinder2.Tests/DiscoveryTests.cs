@@ -1,0 +1,134 @@
+using System.Net;
+using Avalonia.Headless.XUnit;
+using DeviceFinder2.Models;
+using DeviceFinder2.Services;
+using DeviceFinder2.ViewModels;
+
+namespace DeviceFinder2.Tests;
+
+/// <summary>Discovery over UDP against the device stand-in, and the rules the device list rests on.</summary>
+public class DiscoveryTests
+{
+    [Fact]
+    public void A_scan_finds_the_stand_in_devices_with_their_fields()
+    {
+        var found = TestEnv.Scan().OrderBy(d => d.Ip).ToList();
+
+        Assert.Equal(new[] { "tc-lab-01", "plx-lab-01", "tc-lab-02", "rv55-gw-01" }, found.Select(d => d.Name));
+        var tc = found[0];
+        Assert.Equal("127.0.0.2", tc.Ip);
+        Assert.Equal("00:1A:2B:00:00:01", tc.Mac);
+        Assert.Equal(DeviceFamily.TouchController, tc.Family);
+        Assert.True(tc.IsTcOrPlx);
+        Assert.Equal("JalvinexOS 5.2.1", tc.Os);
+        Assert.Equal(3, tc.Metrics.EmmcLifetimePercent);
+        Assert.NotNull(tc.Metrics.DiskFreeBytes);
+        Assert.NotNull(tc.Metrics.RamFreeBytes);
+        Assert.InRange(tc.Rtc!.Value, DateTime.Now.AddMinutes(-1), DateTime.Now.AddMinutes(1));
+        Assert.False(tc.HasAnomaly);
+        Assert.Equal("eth0", tc.Network.Interface);
+        Assert.Equal(DeviceFamily.PLX, found[1].Family);
+        Assert.False(found[1].DhcpFromDevice);
+        Assert.True(found[1].Dip3Dhcp);
+        // The stand-ins with a wrong clock and a foreign subnet are flagged.
+        Assert.Contains(found[2].AnomalyMessages, m => m.StartsWith("Clock is ahead by 3 h"));
+        Assert.Equal(new[] { "IP 192.168.13.31 is not in a subnet of this PC." }, found[3].AnomalyMessages);
+    }
+
+    [Fact]
+    public void Anomaly_rules_check_the_clock_both_ways_and_the_subnet_and_validity_of_the_IP()
+    {
+        var now = new DateTime(2026, 12, 13, 12, 0, 0);
+        var subnets = new[] { (IPAddress.Parse("10.1.2.3"), IPAddress.Parse("255.255.0.0")) };
+        IReadOnlyList<string> Check(DateTime? rtc, string ip) => NetworkDiscoveryService.Anomalies(
+            new Device { Rtc = rtc, Network = new NetworkConfig("eth0", ip, "", "", "", false) }, now, subnets);
+
+        Assert.Empty(Check(now.AddSeconds(119), "10.1.200.4"));
+        Assert.Empty(Check(null, ""));
+        Assert.Equal("Clock is behind by 5 min (2026-12-13 11:55:00).", Assert.Single(Check(now.AddMinutes(-5), "10.1.0.1")));
+        Assert.Equal("IP 10.2.0.1 is not in a subnet of this PC.", Assert.Single(Check(now, "10.2.0.1")));
+        Assert.Equal("IP address '10.1.0' is not valid.", Assert.Single(Check(now, "10.1.0")));
+        Assert.Equal(2, Check(now.AddHours(2), "192.168.0.1").Count);
+    }
+
+    [Fact]
+    public void A_network_settings_write_reaches_the_device_by_its_MAC_and_the_next_scan_shows_it()
+    {
+        using var discovery = new NetworkDiscoveryService(TestEnv.StandInTargets);
+        var plx = discovery.ScanAsync().Result.Single(d => d.Name == "plx-lab-01");
+        var original = plx.Network;
+        try
+        {
+            Assert.True(discovery.WriteNetworkConfigAsync(plx.Mac, original with { Dns = "127.0.0.53", Dhcp = false }).Result);
+
+            var after = discovery.ScanAsync().Result.Single(d => d.Name == "plx-lab-01");
+            Assert.Equal("127.0.0.53", after.Network.Dns);
+            Assert.False(after.Network.Dhcp);
+            Assert.True(after.RebootRequired);
+            // The other devices ignored it.
+            Assert.Equal("127.0.0.1", discovery.ScanAsync().Result.Single(d => d.Name == "tc-lab-01").Network.Dns);
+        }
+        finally
+        {
+            discovery.WriteNetworkConfigAsync(plx.Mac, original).Wait();
+        }
+        Assert.False(discovery.WriteNetworkConfigAsync("00:00:00:00:00:00", original).Result);
+    }
+
+    [Fact]
+    public void Wink_toggles_the_stand_in_blinking_on_and_off()
+    {
+        using var discovery = new NetworkDiscoveryService(TestEnv.StandInTargets);
+        var mac = discovery.ScanAsync().Result.Single(d => d.Name == "tc-lab-01").Mac;
+        var first = discovery.ToggleBlinkAsync(mac).Result;
+        var second = discovery.ToggleBlinkAsync(mac).Result;
+
+        Assert.NotNull(first);
+        Assert.Equal(!first, second);
+        Assert.Equal(second == true ? "1" : "0", File.ReadAllText(TestEnv.DeviceFile("tc-lab-01", "etc/df2/blinking")));
+        Assert.Null(discovery.ToggleBlinkAsync("00:00:00:00:00:00").Result);
+    }
+
+    [AvaloniaFact]
+    public void The_device_list_follows_the_scans_and_selecting_a_device_with_anomalies_raises_the_dialog()
+    {
+        TestEnv.FreshConfig();
+        using var vm = new MainViewModel();
+        (Device, IReadOnlyList<string>)? raised = null;
+        vm.AnomalyDetected += (d, m) => raised = (d, m);
+        vm.StartDiscovery();
+        Assert.True(TestEnv.WaitUntil(() => vm.Devices.Count == 4));
+        Assert.Equal(4, vm.VisibleDevices.Count);
+
+        vm.SelectedDevice = vm.Devices.Single(d => d.Name == "tc-lab-01");
+        Assert.Null(raised);
+        Assert.Equal("tc-lab-01", vm.PLDevice.DeviceName);
+        Assert.Equal("127.0.0.2", vm.PLDevice.IpAddress);
+        Assert.True(vm.Jalvinex.HasDevice);
+
+        vm.SelectedDevice = vm.Devices.Single(d => d.Name == "tc-lab-02");
+        Assert.Equal("tc-lab-02", raised?.Item1.Name);
+        Assert.Contains(raised!.Value.Item2, m => m.StartsWith("Clock"));
+
+        // A device that stops answering leaves the list once it has been silent long enough.
+        var later = DateTime.Now.AddMinutes(1);
+        vm.MergeScan(vm.Devices.Where(d => d.Name != "rv55-gw-01").Select(d => { d.LastSeen = later; return d; }).ToList(), later);
+        Assert.DoesNotContain(vm.Devices, d => d.Name == "rv55-gw-01");
+        Assert.Equal(3, vm.VisibleDevices.Count);
+    }
+
+    [AvaloniaFact]
+    public void With_nothing_answering_the_firewall_warning_is_raised_once()
+    {
+        TestEnv.FreshConfig(edit: j => j["DiscoveryTargets"] = new System.Text.Json.Nodes.JsonArray("127.0.0.99"));
+        using var vm = new MainViewModel();
+        int raised = 0;
+        vm.FirewallBlockDetected += () => raised++;
+        vm.StartDiscovery();
+
+        Assert.True(TestEnv.WaitUntil(() => raised > 0, 15));
+        TestEnv.WaitUntil(() => false, 5);
+        Assert.Equal(1, raised);
+        Assert.Empty(vm.Devices);
+    }
+}
