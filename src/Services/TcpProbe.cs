@@ -19,7 +19,8 @@ public static class TcpProbe
         {
             using var client = new TcpClient();
             using var cts = new System.Threading.CancellationTokenSource(timeout);
-            await client.ConnectAsync(host, port, cts.Token);
+            // Not resumed on the caller's context: SshHostResolver waits on this synchronously, also from the UI thread.
+            await client.ConnectAsync(host, port, cts.Token).ConfigureAwait(false);
             return client.Connected;
         }
         catch

@@ -90,17 +90,19 @@ public partial class PLDeviceViewModel : ViewModelBase
         RebootRequired = device?.RebootRequired == true;
         StatusMessage = "";
 
-        var factory = device is null ? null : new DeviceActionFactory(this, device);
-        UiRows = factory is null ? Array.Empty<ButtonRow>() : Rows(factory, Family!.Actions);
-        StatusRows = factory is null ? Array.Empty<ButtonRow>() : Rows(factory, Family!.Status);
+        // A device whose family families.json does not list has no buttons.
+        var family = Family;
+        var factory = device is null || family is null ? null : new DeviceActionFactory(this, device);
+        UiRows = factory is null ? Array.Empty<ButtonRow>() : Rows(factory, family!.Actions, family.ButtonColumns);
+        StatusRows = factory is null ? Array.Empty<ButtonRow>() : Rows(factory, family!.Status, family.ButtonColumns);
         OnPropertyChanged(string.Empty);
     }
 
-    private List<ButtonRow> Rows(DeviceActionFactory factory, List<ButtonConfig> buttons)
+    private static List<ButtonRow> Rows(DeviceActionFactory factory, List<ButtonConfig> buttons, int buttonColumns)
     {
         var rows = new List<ButtonRow>();
         var pending = new List<DeviceActionButton>();
-        int columns = Math.Max(1, Family!.ButtonColumns);
+        int columns = Math.Max(1, buttonColumns);
         void Flush()
         {
             if (pending.Count > 0) rows.Add(new NormalButtonRow(pending.ToList(), columns));

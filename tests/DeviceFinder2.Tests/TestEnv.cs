@@ -8,7 +8,6 @@ using DeviceFinder2.Services;
 using Xunit;
 
 [assembly: AvaloniaTestApplication(typeof(DeviceFinder2.Tests.TestEnv))]
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace DeviceFinder2.Tests;
 
