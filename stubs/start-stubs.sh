@@ -60,6 +60,7 @@ open(f"{root}/etc/df2/serial", "w").write(d["serial"])
 PYEOF
   printf '%s' "$SSH_PASSWORD" > "$root/etc/df2/sudo-password"
   echo "CODESYS Control 4.8.0" > "$root/data/codesys/VERSION"
+  touch "$root/etc/df2/services/codesys-control.service.enabled" "$root/etc/df2/services/codesys-control.service.active"
   chown -R "$SSH_USER:$SSH_USER" "$root/etc/df2" "$root/data" "$root/opt"
 }
 

@@ -175,23 +175,26 @@ public partial class MainViewModel : ViewModelBase, IDisposable
     /// <summary>Folds one scan's replies into the list: new rows, updated rows, silent rows dropped.</summary>
     internal void MergeScan(IReadOnlyList<Device> found, DateTime now)
     {
+        var answered = new List<Device>();
         foreach (var reply in found)
         {
             var row = Devices.FirstOrDefault(d => SameRow(d, reply));
-            if (row is not null) { row.UpdateFrom(reply); continue; }
-            Devices.Add(reply);
-            OnDeviceAppeared(reply);
+            if (row is not null) row.UpdateFrom(reply);
+            else
+            {
+                Devices.Add(row = reply);
+                OnDeviceAppeared(reply);
+            }
+            answered.Add(row);
         }
         foreach (var gone in Devices.Where(d => now - d.LastSeen > DropAfter).ToList())
         {
             Devices.Remove(gone);
             if (ReferenceEquals(gone, SelectedDevice)) SelectedDevice = null;
         }
-        foreach (var d in Devices)
-        {
-            MetricsRecorder.Observe(d);
-            UpdateRecording(d, now);
-        }
+        // Only a device that answered is sampled: a silent one leaves a gap in its recording.
+        foreach (var d in answered) MetricsRecorder.Observe(d);
+        foreach (var d in Devices) UpdateRecording(d, now);
         RefreshVisible();
 
         if (found.Count > 0) _everAnswered = true;

@@ -43,7 +43,7 @@ public class SshJobsTests
     }
 
     [AvaloniaFact]
-    public void Sync_time_from_the_family_buttons_sets_the_device_clock_and_clears_its_anomaly()
+    public void Sync_time_from_the_family_buttons_sets_the_device_clock_and_the_VNC_switches_reach_the_device()
     {
         using var vm = StartWithDevices();
         var clockFile = TestEnv.DeviceFile("tc-lab-02", "etc/df2/clock-set");
@@ -60,6 +60,11 @@ public class SshJobsTests
             TestEnv.WaitUntil(() => vm.PLDevice.StatusMessage.Length > 0);
             Assert.StartsWith("Clock set to", vm.PLDevice.StatusMessage);
             Assert.True(TestEnv.WaitUntil(() => !Row(vm, "tc-lab-02").HasAnomaly));
+
+            TestEnv.Await(vm.PLDevice.EnableVncCommand.ExecuteAsync(null));
+            Assert.True(File.Exists(TestEnv.DeviceFile("tc-lab-02", "etc/df2/services/vncserver.service.active")));
+            TestEnv.Await(vm.PLDevice.DisableVncCommand.ExecuteAsync(null));
+            Assert.False(File.Exists(TestEnv.DeviceFile("tc-lab-02", "etc/df2/services/vncserver.service.enabled")));
         }
         finally
         {

@@ -57,13 +57,15 @@ public class ToolsTests
         TestEnv.Await(vm.Jalvinex.RefreshToolListCommand.ExecuteAsync(null));
         var art = vm.Jalvinex.SelectedToolArtifact!;
 
-        TestEnv.Await(vm.Jalvinex.DownloadToolCommand.ExecuteAsync(null));
-        Assert.Equal("Scaricato in cache.", vm.Jalvinex.ToolStatus);
         var local = Path.Combine(AppPaths.DownloadsDir, "Linux", "TCxxx-A-Px", "Tools", art.Name);
+        // The status line may still show a late progress message; the log has the outcome.
+        LogHub.Clear();
+        TestEnv.Await(vm.Jalvinex.DownloadToolCommand.ExecuteAsync(null));
+        Assert.Contains(LogHub.Snapshot(), e => e.Level == LogLevel.Success && e.Text == $"{art.Name}: scaricato in {local}");
         Assert.Equal(art.Size, new FileInfo(local).Length);
 
         TestEnv.Await(vm.Jalvinex.DownloadToolCommand.ExecuteAsync(null));
-        Assert.Equal("Già presente in cache.", vm.Jalvinex.ToolStatus);
+        Assert.Contains(LogHub.Snapshot(), e => e.Text == $"{art.Name}: già in cache in {local}");
     }
 
     [AvaloniaFact]
