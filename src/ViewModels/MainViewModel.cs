@@ -27,7 +27,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
     private readonly Dictionary<string, string> _filters = new(StringComparer.OrdinalIgnoreCase);
     private readonly List<Device> _pendingResume = new();
     private bool? _resumeAnswer;
-    private bool _everAnswered, _firewallRaised;
+    private bool _everAnswered, _firewallRaised, _rebuildingRows;
     private int _emptyScans, _taps;
     private DateTime _lastTap;
 
@@ -160,6 +160,8 @@ public partial class MainViewModel : ViewModelBase, IDisposable
 
     partial void OnSelectedDeviceChanged(Device? value)
     {
+        // While the rows are rebuilt the selection leaves and comes back: not a new selection.
+        if (_rebuildingRows) return;
         PLDevice.SetDevice(value);
         if (value is null) { Jalvinex.ClearDevice(); return; }
         Jalvinex.SetDevice(value, _discovery);
@@ -262,9 +264,11 @@ public partial class MainViewModel : ViewModelBase, IDisposable
     public void ForceTableRefresh()
     {
         var selected = SelectedDevice;
+        _rebuildingRows = true;
         VisibleDevices.Clear();
         RefreshVisible();
         SelectedDevice = selected;
+        _rebuildingRows = false;
     }
 
     private void RefreshVisible()
