@@ -51,42 +51,53 @@ public class DiscoveryTests
         Assert.Equal(2, Check(now.AddHours(2), "192.168.0.1").Count);
     }
 
-    [Fact]
-    public void A_network_settings_write_reaches_the_device_by_its_MAC_and_the_next_scan_shows_it()
+    [AvaloniaFact]
+    public void Write_IP_config_sends_the_edited_settings_by_MAC_and_the_next_scan_shows_them()
     {
-        using var discovery = new NetworkDiscoveryService(TestEnv.StandInTargets);
-        var plx = discovery.ScanAsync().Result.Single(d => d.Name == "plx-lab-01");
+        using var vm = SshJobsTests.StartWithDevices();
+        var plx = SshJobsTests.Row(vm, "plx-lab-01");
         var original = plx.Network;
+        vm.SelectedDevice = plx;
         try
         {
-            Assert.True(discovery.WriteNetworkConfigAsync(plx.Mac, original with { Dns = "127.0.0.53", Dhcp = false }).Result);
+            Assert.False(vm.PLDevice.IsIpConfigModified);
+            vm.PLDevice.Dns = "127.0.0.53";
+            vm.PLDevice.DhcpEnabled = false;
+            Assert.True(vm.PLDevice.IsIpConfigModified);
 
-            var after = discovery.ScanAsync().Result.Single(d => d.Name == "plx-lab-01");
-            Assert.Equal("127.0.0.53", after.Network.Dns);
-            Assert.False(after.Network.Dhcp);
-            Assert.True(after.RebootRequired);
-            // The other devices ignored it.
-            Assert.Equal("127.0.0.1", discovery.ScanAsync().Result.Single(d => d.Name == "tc-lab-01").Network.Dns);
+            TestEnv.Await(vm.PLDevice.WriteIpConfigCommand.ExecuteAsync(null));
+            Assert.True(TestEnv.WaitUntil(() => plx.Network.Dns == "127.0.0.53" && plx.RebootRequired));
+            Assert.False(plx.Network.Dhcp);
+            Assert.False(vm.PLDevice.IsIpConfigModified);
+            Assert.True(vm.PLDevice.RebootRequiredBadge);
+            Assert.Equal("127.0.0.1", SshJobsTests.Row(vm, "tc-lab-01").Network.Dns);   // the others ignored it
         }
         finally
         {
-            discovery.WriteNetworkConfigAsync(plx.Mac, original).Wait();
+            using var discovery = new NetworkDiscoveryService(new[] { "127.0.0.3" });
+            vm.Dispose();
+            TestEnv.Await(discovery.WriteNetworkConfigAsync(plx.Mac, original));
         }
-        Assert.False(discovery.WriteNetworkConfigAsync("00:00:00:00:00:00", original).Result);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public void Wink_toggles_the_stand_in_blinking_on_and_off()
     {
-        using var discovery = new NetworkDiscoveryService(TestEnv.StandInTargets);
-        var mac = discovery.ScanAsync().Result.Single(d => d.Name == "tc-lab-01").Mac;
-        var first = discovery.ToggleBlinkAsync(mac).Result;
-        var second = discovery.ToggleBlinkAsync(mac).Result;
+        using var vm = SshJobsTests.StartWithDevices();
+        vm.SelectedDevice = SshJobsTests.Row(vm, "tc-lab-01");
+        var blinking = TestEnv.DeviceFile("tc-lab-01", "etc/df2/blinking");
+        var before = File.Exists(blinking) && File.ReadAllText(blinking) == "1";
 
-        Assert.NotNull(first);
-        Assert.Equal(!first, second);
-        Assert.Equal(second == true ? "1" : "0", File.ReadAllText(TestEnv.DeviceFile("tc-lab-01", "etc/df2/blinking")));
-        Assert.Null(discovery.ToggleBlinkAsync("00:00:00:00:00:00").Result);
+        TestEnv.Await(vm.PLDevice.ToggleDiscoveryBlinkCommand.ExecuteAsync(null));
+        TestEnv.WaitUntil(() => vm.PLDevice.StatusMessage.Length > 0);
+        Assert.Equal(before ? "tc-lab-01 stopped blinking." : "tc-lab-01 is blinking.", vm.PLDevice.StatusMessage);
+        Assert.Equal(before ? "0" : "1", File.ReadAllText(blinking));
+        TestEnv.Await(vm.PLDevice.ToggleDiscoveryBlinkCommand.ExecuteAsync(null));
+        Assert.Equal(before ? "1" : "0", File.ReadAllText(blinking));
+
+        using var discovery = new NetworkDiscoveryService(new[] { "127.0.0.2" });
+        vm.Dispose();
+        Assert.Null(TestEnv.Await(discovery.ToggleBlinkAsync("00:00:00:00:00:00")));
     }
 
     [AvaloniaFact]
