@@ -233,7 +233,7 @@ public static class TcToolsDeployer
         }
     }
 
-    private static (bool Ok, string Log) Fail(StringBuilder log, string message)
+    internal static (bool Ok, string Log) Fail(StringBuilder log, string message)
     {
         log.AppendLine(message);
         return (false, log.ToString());

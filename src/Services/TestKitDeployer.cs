@@ -37,15 +37,15 @@ public static class TestKitDeployer
 
             onProgress("Aggiornamento dell'elenco pacchetti...");
             if (TcToolsDeployer.Step(sudo, log, "opkg update", InstallTimeout).Exit != 0)
-                return Fail(log, "Elenco pacchetti non aggiornato: Test-Kit non installato.");
+                return TcToolsDeployer.Fail(log, "Elenco pacchetti non aggiornato: Test-Kit non installato.");
 
             onProgress("Installazione del Test-Kit...");
             if (TcToolsDeployer.Step(sudo, log, $"opkg install --force-reinstall {Package}", InstallTimeout).Exit != 0)
-                return Fail(log, "Installazione del Test-Kit non riuscita.");
+                return TcToolsDeployer.Fail(log, "Installazione del Test-Kit non riuscita.");
 
             onProgress("Avvio del servizio Test-Kit...");
             if (TcToolsDeployer.Step(sudo, log, $"systemctl enable {Service} && systemctl restart {Service}", ShortTimeout).Exit != 0)
-                return Fail(log, "Test-Kit installato ma il servizio non si avvia.");
+                return TcToolsDeployer.Fail(log, "Test-Kit installato ma il servizio non si avvia.");
 
             log.AppendLine("Test-Kit installato e avviato.");
             return (true, log.ToString());
@@ -56,11 +56,5 @@ public static class TestKitDeployer
             log.AppendLine($"Errore: {ex.Message}");
             return (false, log.ToString());
         }
-    }
-
-    private static (bool Ok, string Log) Fail(StringBuilder log, string message)
-    {
-        log.AppendLine(message);
-        return (false, log.ToString());
     }
 }
