@@ -51,10 +51,6 @@ public partial class MainViewModel : ViewModelBase, IDisposable
     public ConfigUpdateResult? ConfigUpdate { get; }
     public IReadOnlyList<ChangelogSection> ChangelogToShow { get; }
 
-    public string DeviceCountText => VisibleDevices.Count == Devices.Count
-        ? $"{Devices.Count} devices"
-        : $"{VisibleDevices.Count} of {Devices.Count} devices shown";
-
     public event Action<Device, IReadOnlyList<string>>? AnomalyDetected;
     public event Action? FirewallBlockDetected;
     public event Action<Device>? ResumeRecordingsAsked;
@@ -280,16 +276,21 @@ public partial class MainViewModel : ViewModelBase, IDisposable
             : rows.OrderBy(d => SortValue(d, key), Comparer<object>.Default);
         var wanted = rows.ToList();
 
-        // Moved in place, so an unchanged list raises no change and the selection stays.
+        // Moved in place, so an unchanged list raises no change and the selection stays. The grid
+        // follows no Move: a row goes out and back in, and the selection is put back without a new one.
+        var selected = SelectedDevice;
         for (int i = 0; i < wanted.Count; i++)
         {
             int at = VisibleDevices.IndexOf(wanted[i]);
             if (at == i) continue;
-            if (at < 0) VisibleDevices.Insert(i, wanted[i]);
-            else VisibleDevices.Move(at, i);
+            if (at < 0) { VisibleDevices.Insert(i, wanted[i]); continue; }
+            _rebuildingRows = true;
+            VisibleDevices.RemoveAt(at);
+            VisibleDevices.Insert(i, wanted[i]);
+            SelectedDevice = selected;
+            _rebuildingRows = false;
         }
         while (VisibleDevices.Count > wanted.Count) VisibleDevices.RemoveAt(VisibleDevices.Count - 1);
-        OnPropertyChanged(nameof(DeviceCountText));
     }
 
     /// <summary>The text a column shows, which its filter matches.</summary>

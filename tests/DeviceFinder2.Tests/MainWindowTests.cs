@@ -1,6 +1,7 @@
 using System.Text.Json.Nodes;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
 using DeviceFinder2.Models;
 using DeviceFinder2.Services;
 using DeviceFinder2.ViewModels;
@@ -94,30 +95,41 @@ public class MainWindowTests
     }
 
     [AvaloniaFact]
-    public void The_grid_sorts_numbers_as_numbers_and_filters_each_column_with_FilterMatcher()
+    public void The_grid_shows_rows_sorted_numbers_as_numbers_and_filtered_with_FilterMatcher_keeping_the_selection()
     {
         TestEnv.FreshConfig();
-        using var vm = new MainViewModel();
+        var (window, vm) = Open();
+        var grid = window.FindControl<DataGrid>("DeviceGrid")!;
+        string[] Shown()
+        {
+            TestEnv.WaitUntil(() => false, 0.2);
+            return grid.GetVisualDescendants().OfType<DataGridRow>().Where(r => r.IsVisible)
+                .OrderBy(r => r.Bounds.Top).Select(r => ((Device)r.DataContext!).Name).ToArray();
+        }
         Device Make(string name, string ip, string status) => new()
         {
             Name = name, Ip = ip, Mac = "AA:" + name, Metrics = DeviceMetrics.Parse(status), LastSeen = DateTime.Now,
         };
         vm.MergeScan(new[]
         {
-            Make("beta", "10.0.0.10", "D=900MB"), Make("alpha", "10.0.0.9", "D=2GB"), Make("gamma", "10.0.0.100", "D=50MB"),
+            Make("beta", "127.0.0.10", "D=900MB"), Make("alpha", "127.0.0.9", "D=50MB"), Make("gamma", "127.0.0.100", "D=2GB"),
         }, DateTime.Now);
+        Assert.Equal(new[] { "alpha", "beta", "gamma" }, Shown());
+        vm.SelectedDevice = vm.Devices.Single(d => d.Name == "beta");
 
-        Assert.Equal(new[] { "alpha", "beta", "gamma" }, vm.VisibleDevices.Select(d => d.Name));
-        vm.SetSort("ip:asc");
-        Assert.Equal(new[] { "alpha", "beta", "gamma" }, vm.VisibleDevices.Select(d => d.Name));
-        vm.SetSort("disk:desc");
-        Assert.Equal(new[] { "alpha", "beta", "gamma" }, vm.VisibleDevices.Select(d => d.Name));
+        vm.SetSort("ip:desc");
+        Assert.Equal(new[] { "gamma", "beta", "alpha" }, Shown());
+        vm.SetSort("disk:asc");
+        Assert.Equal(new[] { "alpha", "beta", "gamma" }, Shown());
+        Assert.Equal("beta", ((Device)grid.SelectedItem!).Name);
+        Assert.Equal("beta", vm.PLDevice.CurrentDevice!.Name);
 
         vm.SetFilter("name", "!a*a");
-        Assert.Equal(new[] { "beta" }, vm.VisibleDevices.Select(d => d.Name));
+        Assert.Equal(new[] { "beta" }, Shown());
         vm.SetFilter("name", null);
         vm.SetFilter("ip", "re:\\.1\\d*$");
-        Assert.Equal(new[] { "beta", "gamma" }, vm.VisibleDevices.Select(d => d.Name));
-        Assert.Equal("2 of 3 devices shown", vm.DeviceCountText);
+        Assert.Equal(new[] { "beta", "gamma" }, Shown());
+        window.Close();
+        vm.Dispose();
     }
 }
