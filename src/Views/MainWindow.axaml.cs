@@ -290,7 +290,11 @@ public partial class MainWindow : Window
         if (e.PropertyName == nameof(JalvinexViewModel.IsUnlocked)
             && sender is JalvinexViewModel pix
             && DeviceGrid.Columns.Count > 0)
+        {
             DeviceGrid.Columns[0].IsVisible = pix.IsUnlocked;
+            // A hidden tab stays selected in the TabControl: the panel goes back to the Device tab.
+            if (!pix.IsUnlocked && JalvinexTab.IsSelected) DeviceTab.IsSelected = true;
+        }
     }
 
     private void OnSshSettingsPropertyChanged(object? sender, PropertyChangedEventArgs e)

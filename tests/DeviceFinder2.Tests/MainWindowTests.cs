@@ -65,9 +65,13 @@ public class MainWindowTests
         vm.UnlockTapCommand.Execute(null);
         Assert.True(vm.Jalvinex.IsUnlocked);
         Assert.True(sel.IsVisible);
+        var tab = window.FindControl<TabItem>("JalvinexTab")!;
+        tab.IsSelected = true;
 
         vm.Jalvinex.LockCommand.Execute(null);
         Assert.False(sel.IsVisible);
+        var panel = (TabControl)tab.Parent!;
+        Assert.True(((TabItem)panel.SelectedItem!).IsVisible);
         // After a lock a new run starts from the beginning.
         for (int i = 0; i < 4; i++) vm.UnlockTapCommand.Execute(null);
         Assert.False(vm.Jalvinex.IsUnlocked);
