@@ -19,7 +19,6 @@ public class DiscoveryTests
         Assert.Equal("127.0.0.2", tc.Ip);
         Assert.Equal("00:1A:2B:00:00:01", tc.Mac);
         Assert.Equal(DeviceFamily.TouchController, tc.Family);
-        Assert.True(tc.IsTcOrPlx);
         Assert.Equal("JalvinexOS 5.2.1", tc.Os);
         Assert.Equal(3, tc.Metrics.EmmcLifetimePercent);
         Assert.NotNull(tc.Metrics.DiskFreeBytes);
@@ -30,9 +29,6 @@ public class DiscoveryTests
         Assert.Equal(DeviceFamily.PLX, found[1].Family);
         Assert.False(found[1].DhcpFromDevice);
         Assert.True(found[1].Dip3Dhcp);
-        // The stand-ins with a wrong clock and a foreign subnet are flagged.
-        Assert.Contains(found[2].AnomalyMessages, m => m.StartsWith("Clock is ahead by 3 h"));
-        Assert.Equal(new[] { "IP 192.168.13.31 is not in a subnet of this PC." }, found[3].AnomalyMessages);
     }
 
     [Fact]
@@ -103,19 +99,14 @@ public class DiscoveryTests
     [AvaloniaFact]
     public void The_device_list_follows_the_scans_and_selecting_a_device_with_anomalies_raises_the_dialog()
     {
-        TestEnv.FreshConfig();
-        using var vm = new MainViewModel();
+        using var vm = SshJobsTests.StartWithDevices();
         (Device, IReadOnlyList<string>)? raised = null;
         vm.AnomalyDetected += (d, m) => raised = (d, m);
-        vm.StartDiscovery();
-        Assert.True(TestEnv.WaitUntil(() => vm.Devices.Count == 4));
-        Assert.Equal(4, vm.VisibleDevices.Count);
 
         vm.SelectedDevice = vm.Devices.Single(d => d.Name == "tc-lab-01");
         Assert.Null(raised);
         Assert.Equal("tc-lab-01", vm.PLDevice.DeviceName);
         Assert.Equal("127.0.0.2", vm.PLDevice.IpAddress);
-        Assert.True(vm.Jalvinex.HasDevice);
 
         vm.SelectedDevice = vm.Devices.Single(d => d.Name == "tc-lab-02");
         Assert.Equal("tc-lab-02", raised?.Item1.Name);

@@ -12,7 +12,7 @@ namespace DeviceFinder2.Tests;
 /// <summary>The main window's own jobs: layout kept across starts, reset, the hidden Jalvinex tab, the grid's sort and filter.</summary>
 public class MainWindowTests
 {
-    private static (MainWindow Window, MainViewModel Vm) Open()
+    internal static (MainWindow Window, MainViewModel Vm) Open()
     {
         var vm = new MainViewModel();
         var window = new MainWindow { DataContext = vm };

@@ -1,4 +1,7 @@
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
 using DeviceFinder2.Models;
 using DeviceFinder2.Services;
 using DeviceFinder2.ViewModels;
@@ -99,39 +102,66 @@ public class MetricsTests
         Assert.False(vm.PLDevice.CanOpenMetrics);
     }
 
+    private static void Click(Window window, string text)
+    {
+        TestEnv.WaitUntil(() => false, 0.2);
+        window.GetVisualDescendants().OfType<Button>().First(b => b.IsVisible && b.Content as string == text)
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+    }
+
     [AvaloniaFact]
-    public void The_clean_up_never_deletes_the_file_being_recorded_and_purges_by_age()
+    public void The_clean_up_window_deletes_the_ticked_files_but_never_the_one_being_recorded()
     {
         TestEnv.FreshConfig();
-        var (recording, old, recent) = (NewDevice(), NewDevice(), NewDevice());
+        var (recording, old) = (NewDevice(), NewDevice());
         var oldPath = EarlierRecording(old, DateTime.Now.AddMonths(-5));
-        var recentPath = EarlierRecording(recent, DateTime.Now);
         var recPath = EarlierRecording(recording, DateTime.Now.AddMonths(-5));
-        File.SetLastWriteTime(oldPath, DateTime.Now.AddMonths(-4));
-        File.SetLastWriteTime(recPath, DateTime.Now.AddMonths(-4));
         MetricsRecorder.Start(recording);
         try
         {
-            var rows = MetricsFiles.List().Select(f =>
-            {
-                f.IsRecording = MetricsRecorder.IsRecording(f.Mac);
-                return new MetricsFileRow { File = f };
-            }).ToList();
-            var recRow = rows.Single(r => r.File.Path == recPath);
-            recRow.IsChecked = true;
-            Assert.False(recRow.IsChecked);
-            Assert.False(MetricsFiles.Delete(recRow.File));
-            Assert.Equal("recording", recRow.File.StatusText);
+            var window = new MetricsCleanupWindow(new[] { recording, old });
+            window.Show();
+            var rows = (IEnumerable<MetricsFileRow>)window.FindControl<DataGrid>("FilesGrid")!.ItemsSource!;
+            foreach (var row in rows) row.IsChecked = true;
+            Assert.Equal(new[] { oldPath }, rows.Where(r => r.IsChecked).Select(r => r.File.Path));
 
-            Assert.Equal(1, MetricsFiles.PurgeOlderThan(3));
+            Click(window, "Delete selected");
+            TestEnv.WaitUntil(() => window.OwnedWindows.Count > 0);
+            Click(Assert.IsType<ConfirmDialog>(Assert.Single(window.OwnedWindows)), "Continue");
+            TestEnv.WaitUntil(() => false, 0.3);
+
             Assert.False(File.Exists(oldPath));
-            Assert.True(File.Exists(recentPath));
             Assert.True(File.Exists(recPath));
-            Assert.Equal(0, MetricsFiles.PurgeOlderThan(0));
+            Assert.Equal(new[] { recPath }, rows.Select(r => r.File.Path));
+            window.Close();
         }
         finally
         {
             MetricsRecorder.Stop(recording);
         }
+    }
+
+    [AvaloniaFact]
+    public void Two_charts_open_as_tabs_of_one_hub_Detach_and_Merge_move_a_tab_and_Split_leaves_two_windows()
+    {
+        TestEnv.FreshConfig();
+        var (window, vm) = MainWindowTests.Open();
+        MetricsViews.Open(window, NewDevice());
+        MetricsViews.Open(window, NewDevice());
+        MetricsHubWindow? Hub() => window.OwnedWindows.OfType<MetricsHubWindow>().SingleOrDefault();
+        int OwnWindows() => window.OwnedWindows.OfType<MetricsWindow>().Count();
+        Assert.Equal(2, Hub()!.TabCount);
+
+        Click(Hub()!, "Detach");
+        Assert.Equal((1, 1), (Hub()!.TabCount, OwnWindows()));
+        Click(window, "Merge charts");
+        Assert.Equal((2, 0), (Hub()!.TabCount, OwnWindows()));
+        Click(window, "Split charts");
+        Assert.Null(Hub());
+        Assert.Equal(2, OwnWindows());
+
+        foreach (var w in window.OwnedWindows.ToList()) w.Close();
+        window.Close();
+        vm.Dispose();
     }
 }

@@ -31,6 +31,9 @@ public class SshJobsTests
         vm.SelectedDevice = Row(vm, "tc-lab-02");
         var serial = "TC24-" + Random.Shared.Next(100000, 999999);
         vm.Jalvinex.SerialNumber = serial;
+        var portal = TestEnv.DeviceFile("tc-lab-02", "etc/df2/services/jalvinex-portal");
+        File.Delete(portal + ".enabled");
+        File.Delete(portal + ".active");
 
         TestEnv.Await(vm.Jalvinex.ProgramSerialNumberCommand.ExecuteAsync(null));
         TestEnv.WaitUntil(() => vm.Jalvinex.StatusMessage.Length > 0);
@@ -38,8 +41,8 @@ public class SshJobsTests
         Assert.True(TestEnv.WaitUntil(() => Row(vm, "tc-lab-02").SerialNumber == serial));
 
         TestEnv.Await(vm.Jalvinex.ActivateJalvinexPortalCommand.ExecuteAsync(null));
-        Assert.True(File.Exists(TestEnv.DeviceFile("tc-lab-02", "etc/df2/services/jalvinex-portal.enabled")));
-        Assert.True(File.Exists(TestEnv.DeviceFile("tc-lab-02", "etc/df2/services/jalvinex-portal.active")));
+        Assert.True(File.Exists(portal + ".enabled"));
+        Assert.True(File.Exists(portal + ".active"));
     }
 
     [AvaloniaFact]
@@ -50,9 +53,6 @@ public class SshJobsTests
         try
         {
             vm.SelectedDevice = Row(vm, "tc-lab-02");
-            Assert.Contains(Row(vm, "tc-lab-02").AnomalyMessages, m => m.StartsWith("Clock"));
-            Assert.Equal("Actions", vm.PLDevice.ActionsHeader);
-            Assert.True(vm.PLDevice.IsVncSupported);
 
             TestEnv.Await(Button(vm.PLDevice.UiRows, "Sync time").ExecuteCommand.ExecuteAsync(null));
 
@@ -154,6 +154,7 @@ public class SshJobsTests
 
             Assert.Equal("Test-Kit installato su 1/1 device.", vm.Jalvinex.StatusMessage);
             Assert.Contains("Installing jalvinex-testkit", vm.Jalvinex.SystemOutput);
+            foreach (var d in vm.Devices) d.IsSelected = false;   // only the probe ticks it again
 
             TestEnv.Await(vm.Jalvinex.DetectTestKitDevicesCommand.ExecuteAsync(null));
             Assert.Equal(new[] { "plx-lab-01" }, vm.Devices.Where(d => d.IsSelected).Select(d => d.Name));

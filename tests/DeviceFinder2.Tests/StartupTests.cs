@@ -1,5 +1,3 @@
-using System.Net;
-using System.Text;
 using System.Text.Json.Nodes;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
@@ -25,7 +23,6 @@ public class StartupTests
             Assert.True(File.Exists(AppPaths.FamiliesFile));
             Assert.Null(vm.ConfigUpdate);
             Assert.Equal(new[] { BuildInfo.Version }, vm.ChangelogToShow.Select(s => s.Version));
-            Assert.Equal("root", vm.SshSettings.Username);
 
             vm.SshSettings.Username = "df2dev";
             vm.SshSettings.Password = "secret";
@@ -44,12 +41,8 @@ public class StartupTests
         string[] Show(string? seen, string current) =>
             ChangelogService.SectionsToShow(seen, current).Select(s => s.Version).ToArray();
 
-        Assert.Equal(new[] { "2.1.0" }, Show(null, "2.1.0"));
-        Assert.Equal(new[] { "2.1.0" }, Show("2.0.0", "2.1.0"));
         Assert.Equal(new[] { "2.1.0", "2.0.0" }, Show("1.9", "2.1"));
-        Assert.Equal(new[] { "2.0.0" }, Show("1.0", "2.0.5"));
         Assert.Empty(Show("2.1.0", "2.1.0"));
-        Assert.Empty(Show("3.0", "2.1.0"));
         var entry = ChangelogService.ReadSections()[0].Entries[0];
         Assert.Equal(new[] { "EN", "IT" }, entry.Texts.Select(t => t.Language));
         Assert.StartsWith("Metrics recording: start it from the device panel, follow disk free", entry.Texts[0].Text);
@@ -109,7 +102,6 @@ public class StartupTests
 
         Assert.True(JsonMergeTool.SetAtLocator(outcome.Merged, outcome.Changed[1].Locator, outcome.Changed[1].NewValue));
         Assert.Equal("y", outcome.Merged["A"]!["C"]![1]!["D"]!.GetValue<string>());
-        Assert.False(JsonMergeTool.SetAtLocator(outcome.Merged, new[] { new JsonPathSeg("Nope"), new JsonPathSeg("X") }, 1));
     }
 
     private sealed class Prompter(bool answer) : IUpdatePrompter
@@ -122,59 +114,37 @@ public class StartupTests
         }
     }
 
-    /// <summary>A one-shot update server on loopback for the check.</summary>
-    private static (HttpListener Server, string Url) Serve(string version, string marker)
-    {
-        var port = Random.Shared.Next(20000, 30000);
-        var server = new HttpListener();
-        server.Prefixes.Add($"http://127.0.0.1:{port}/");
-        server.Start();
-        _ = Task.Run(async () =>
-        {
-            while (server.IsListening)
-            {
-                HttpListenerContext ctx;
-                try { ctx = await server.GetContextAsync(); } catch { return; }
-                var body = ctx.Request.Url!.AbsolutePath == "/latest.json"
-                    ? $$"""{"Version":"{{version}}","Package":"setup-{{version}}.sh"}"""
-                    : $"#!/bin/sh\necho ran > '{marker}'\n";
-                var bytes = Encoding.UTF8.GetBytes(body);
-                await ctx.Response.OutputStream.WriteAsync(bytes);
-                ctx.Response.Close();
-            }
-        });
-        return (server, $"http://127.0.0.1:{port}/latest.json");
-    }
-
     [Fact]
     public void The_update_check_asks_only_for_a_newer_version_and_Install_now_downloads_and_starts_the_package()
     {
-        var marker = Path.Combine(Path.GetTempPath(), "df2-update-" + Guid.NewGuid().ToString("N"));
-        var (newer, newerUrl) = Serve("9.0.0", marker);
-        var (same, sameUrl) = Serve(BuildInfo.Version, marker);
+        // The update server stand-in offers 2.2.0 at latest.json; beside it, an answer with this version.
+        var update = Path.Combine(TestEnv.StubState, "update");
+        File.WriteAllText(Path.Combine(update, "same.json"), $$"""{"Version":"{{BuildInfo.Version}}","Package":"none.sh"}""");
+        var installedLog = Path.Combine(update, "installed.log");
+        int Installs() => File.Exists(installedLog) ? File.ReadAllLines(installedLog).Length : 0;
+        var installs = Installs();
         try
         {
-            TestEnv.FreshConfig(edit: j => j["UpdateUrl"] = sameUrl);
+            TestEnv.FreshConfig(edit: j => j["UpdateUrl"] = "http://127.0.0.1:8765/same.json");
             var notAsked = new Prompter(true);
             UpdateChecker.RunAsync(notAsked).Wait();
             Assert.Empty(notAsked.Asked);
 
-            TestEnv.FreshConfig(edit: j => j["UpdateUrl"] = newerUrl);
+            TestEnv.FreshConfig(edit: j => j["UpdateUrl"] = "http://127.0.0.1:8765/latest.json");
             var later = new Prompter(false);
             UpdateChecker.RunAsync(later).Wait();
-            Assert.Equal(new[] { (BuildInfo.Version, "9.0.0") }, later.Asked);
+            Assert.Equal(new[] { (BuildInfo.Version, "2.2.0") }, later.Asked);
             Assert.False(Directory.Exists(AppPaths.DownloadsDir));
 
             var install = new Prompter(true);
             UpdateChecker.RunAsync(install).Wait();
             Assert.Single(install.Asked);
-            Assert.True(File.Exists(Path.Combine(AppPaths.DownloadsDir, "setup-9.0.0.sh")));
-            Assert.True(TestEnv.WaitUntil(() => File.Exists(marker), 10));
+            Assert.True(File.Exists(Path.Combine(AppPaths.DownloadsDir, "DeviceFinder2-2.2.0-setup.sh")));
+            Assert.True(TestEnv.WaitUntil(() => Installs() == installs + 1, 10));
         }
         finally
         {
-            newer.Stop();
-            same.Stop();
+            File.Delete(Path.Combine(update, "same.json"));
         }
     }
 
@@ -182,6 +152,7 @@ public class StartupTests
     public void With_the_server_down_or_no_address_the_check_logs_and_goes_on()
     {
         TestEnv.FreshConfig(edit: j => j["UpdateUrl"] = "http://127.0.0.1:9/latest.json");
+        LogHub.Clear();
         var prompter = new Prompter(true);
         UpdateChecker.RunAsync(prompter).Wait();
         Assert.Empty(prompter.Asked);

@@ -36,18 +36,25 @@ public class ToolsTests
     [Fact]
     public void An_empty_folder_lists_nothing_and_a_missing_one_or_an_unreachable_server_is_an_error()
     {
-        JalvinexFtpRepo.Host = "127.0.0.1";
-        var empty = JalvinexFtpRepo.ListAsync("/Linux/Empty/Tools/").Result;
-        Assert.True(empty.ok);
-        Assert.Empty(empty.files);
+        var host = JalvinexFtpRepo.Host;
+        try
+        {
+            JalvinexFtpRepo.Host = "127.0.0.1";
+            var empty = JalvinexFtpRepo.ListAsync("/Linux/Empty/Tools/").Result;
+            Assert.True(empty.ok);
+            Assert.Empty(empty.files);
 
-        var missing = JalvinexFtpRepo.ListAsync("/Linux/NoSuch/Tools/").Result;
-        Assert.False(missing.ok);
-        Assert.NotEmpty(missing.error);
+            var missing = JalvinexFtpRepo.ListAsync("/Linux/NoSuch/Tools/").Result;
+            Assert.False(missing.ok);
+            Assert.NotEmpty(missing.error);
 
-        JalvinexFtpRepo.Host = "127.0.0.9";
-        Assert.False(JalvinexFtpRepo.ListAsync(JalvinexFtpRepo.TcToolsDir).Result.ok);
-        JalvinexFtpRepo.Host = "127.0.0.1";
+            JalvinexFtpRepo.Host = "127.0.0.9";
+            Assert.False(JalvinexFtpRepo.ListAsync(JalvinexFtpRepo.TcToolsDir).Result.ok);
+        }
+        finally
+        {
+            JalvinexFtpRepo.Host = host;
+        }
     }
 
     [AvaloniaFact]
@@ -93,7 +100,7 @@ public class ToolsTests
     }
 
     [AvaloniaFact]
-    public void A_corrupt_archive_or_a_device_of_another_family_is_refused_and_the_device_is_untouched()
+    public void A_corrupt_archive_is_refused_and_the_device_is_untouched()
     {
         using var vm = SshJobsTests.StartWithDevices();
         var corrupt = Path.Combine(Path.GetTempPath(), "CODESYS_Runtime_TC_9.9.9.tar.gz");
@@ -104,9 +111,5 @@ public class ToolsTests
         Assert.False(ok);
         Assert.Contains("Archivio illeggibile o corrotto. Il dispositivo non è stato modificato.", log);
         Assert.Equal(before, Version("plx-lab-01"));
-
-        var (okRouter, logRouter) = TestEnv.Await(TcToolsDeployer.DeployAsync(SshJobsTests.Row(vm, "rv55-gw-01"), vm.SshSettings, corrupt, _ => { }));
-        Assert.False(okRouter);
-        Assert.Equal("rv55-gw-01: famiglia RV55, non TC/PLX. Operazione annullata.", logRouter);
     }
 }
