@@ -277,20 +277,21 @@ public partial class MainViewModel : ViewModelBase, IDisposable
         var wanted = rows.ToList();
 
         // Moved in place, so an unchanged list raises no change and the selection stays. The grid
-        // follows no Move: a row goes out and back in, and the selection is put back without a new one.
+        // follows no Move: a row goes out and back in. A row going out (moved or hidden) makes the grid
+        // select a neighbour: the selection is put back without a new one.
         var selected = SelectedDevice;
+        _rebuildingRows = true;
         for (int i = 0; i < wanted.Count; i++)
         {
             int at = VisibleDevices.IndexOf(wanted[i]);
             if (at == i) continue;
             if (at < 0) { VisibleDevices.Insert(i, wanted[i]); continue; }
-            _rebuildingRows = true;
             VisibleDevices.RemoveAt(at);
             VisibleDevices.Insert(i, wanted[i]);
-            SelectedDevice = selected;
-            _rebuildingRows = false;
         }
         while (VisibleDevices.Count > wanted.Count) VisibleDevices.RemoveAt(VisibleDevices.Count - 1);
+        SelectedDevice = selected;
+        _rebuildingRows = false;
     }
 
     /// <summary>The text a column shows, which its filter matches.</summary>

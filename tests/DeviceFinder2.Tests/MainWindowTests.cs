@@ -130,6 +130,14 @@ public class MainWindowTests
 
         vm.SetFilter("name", "!a*a");
         Assert.Equal(new[] { "beta" }, Shown());
+        // A filter that hides the selected row selects no other row (its anomaly would be shown).
+        var anomalies = 0;
+        vm.AnomalyDetected += (_, _) => anomalies++;
+        vm.Devices.Single(d => d.Name == "gamma").AnomalyMessages = new[] { "clock" };
+        vm.SetFilter("name", "gam");
+        Assert.Equal(new[] { "gamma" }, Shown());
+        Assert.Equal(0, anomalies);
+        Assert.NotEqual("gamma", vm.SelectedDevice?.Name);
         vm.SetFilter("name", null);
         vm.SetFilter("ip", "re:\\.1\\d*$");
         Assert.Equal(new[] { "beta", "gamma" }, Shown());
