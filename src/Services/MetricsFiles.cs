@@ -155,8 +155,10 @@ public static class MetricsFiles
             if (file.LastWrite >= cutoff) continue;
             // The recorder keeps an open handle on the file it is writing —
             // that one must survive every run, however old its write time
-            // says it ought to be.
-            if (MetricsRecorder.IsRecording(file.Mac)) continue;
+            // says it ought to be. The device's other, older files are purged.
+            if (MetricsRecorder.IsRecording(file.Mac)
+                && string.Equals(MetricsRecorder.CsvPathFor(file.Mac), file.Path,
+                    StringComparison.OrdinalIgnoreCase)) continue;
             // Cleared so Delete does not refuse; the recorder check above has already decided the
             // file is not in use.
             file.IsRecording = false;

@@ -205,8 +205,9 @@ public static class MetricsRecorder
             var now = DateTime.Now;
             // LastSampleAt starts at DateTime.MinValue, so the first Observe after Start always
             // samples. With samples kept at 0 s and 2 s, a poll at 3.5 s is skipped and the next
-            // poll at or after 4 s is kept.
-            if (now - s.LastSampleAt < MinInterval) return;
+            // poll at or after 4 s is kept. A clock set back (end of daylight saving time) samples
+            // at once instead of waiting until it is past the last sample again.
+            if (now >= s.LastSampleAt && now - s.LastSampleAt < MinInterval) return;
             s.LastSampleAt = now;
             sample = new MetricSample(now, device.Metrics);
             s.Samples.Add(sample);
@@ -261,10 +262,13 @@ public static class MetricsRecorder
             // The lock was released during the file read, so the series is looked up again here.
             if (!_series.TryGetValue(device.Mac, out var s)) return;
             // With no live samples yet the cutoff is DateTime.MaxValue, so every CSV row is kept.
-            // Otherwise only rows strictly older than the first live sample go in front. For
-            // example, if the series starts at 10:00:04 and the file holds 09:59:58, 10:00:00 and
-            // 10:00:04, the first two are inserted and the 10:00:04 row, already live, is not.
-            var cutoff = s.Samples.Count > 0 ? s.Samples[0].Time : DateTime.MaxValue;
+            // Otherwise only rows older than the first live sample's whole second go in front. For
+            // example, if the series starts at 10:00:04.5 and the file holds 09:59:58, 10:00:00 and
+            // 10:00:04, the first two are inserted and the 10:00:04 row, already live, is not: the
+            // CSV keeps whole seconds, so the cutoff drops the live sample's fraction of a second.
+            var cutoff = s.Samples.Count > 0
+                ? s.Samples[0].Time.AddTicks(-(s.Samples[0].Time.Ticks % TimeSpan.TicksPerSecond))
+                : DateTime.MaxValue;
             var head = all.Where(x => x.Time < cutoff).ToList();
             // The insert does not apply MaxSamplesInMemory, so a long file can push the series
             // past the cap. Only Observe trims it.

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Text;
 using Renci.SshNet;
+using Renci.SshNet.Common;
 
 namespace DeviceFinder2.Services;
 
@@ -10,7 +11,8 @@ namespace DeviceFinder2.Services;
 ///
 /// La password non transita sulla linea di comando. La tecnica e':
 ///
-///   1. upload di <c>password + '\n'</c> su <c>/tmp/...</c>, <c>chmod 600</c>;
+///   1. <c>mktemp</c> crea <c>/tmp/...</c> con nome non prevedibile e permessi
+///      600, poi upload di <c>password + '\n'</c> in quel file, <c>chmod 600</c>;
 ///   2. <c>sudo -S sh -c 'comando' &lt; '/tmp/...'</c> (senza password,
 ///      <c>sudo -n</c> e nessun file).
 ///
@@ -39,7 +41,10 @@ internal sealed class SudoSession : IDisposable
             return new SudoSession(ssh, null);
         }
 
-        var file = $"/tmp/.df2-sudo-{DateTimeOffset.UtcNow:yyyyMMddHHmmssfff}";
+        // Il file esiste gia' con permessi 600 prima che vi si scriva la password.
+        var mktemp = ssh.RunCommand("mktemp /tmp/.df2-sudo-XXXXXX");
+        if (mktemp.ExitStatus != 0) throw new SshException("mktemp: " + mktemp.Error.Trim());
+        var file = mktemp.Result.Trim();
         using (var stream = new MemoryStream(Encoding.UTF8.GetBytes(password + "\n")))
         {
             sftp.UploadFile(stream, file);

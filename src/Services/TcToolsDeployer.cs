@@ -15,13 +15,15 @@ namespace DeviceFinder2.Services;
 ///
 /// OPERAZIONE DISTRUTTIVA, il flusso e' questo:
 ///
-///   1. prima si ferma codesys-control.service;
+///   1. prima si ferma codesys-control.service; se un passo successivo
+///      fallisce, il servizio viene riavviato prima di uscire;
 ///   2. lo spazio libero su /data viene verificato prima di scrivere;
 ///   3. l'archivio viene verificato integro sul dispositivo (dimensione e
 ///      tar -tf) prima di toccare alcunche' del runtime esistente;
 ///   4. il backup di /data/codesys -> /data/codesys_bk avviene SOLO a
 ///      questo punto, cioe' con un archivio valido gia' in mano;
-///   5. se l'estrazione fallisce si ripristina il backup, senza riavvio;
+///   5. se l'estrazione fallisce si ripristina il backup e si riavvia il
+///      servizio, senza riavvio del dispositivo;
 ///   6. il riavvio parte esclusivamente dopo il completamento di tutti i
 ///      passi precedenti.
 /// </summary>
@@ -100,6 +102,7 @@ public static class TcToolsDeployer
                 var neededKiB = fi.Length / 1024L * FreeSpaceFactor;
                 if (freeKiB < neededKiB)
                 {
+                    StartRuntime(sudo, log);
                     return Fail(log,
                         $"Spazio insufficiente su /data: liberi {freeKiB} KiB, " +
                         $"ne servono almeno {neededKiB} KiB.");
@@ -114,6 +117,7 @@ public static class TcToolsDeployer
             var mkdir = Step(sudo, log, $"mkdir -p {RemoteTmpDir} && chmod 777 {RemoteTmpDir}", ShortTimeout);
             if (mkdir.Exit != 0)
             {
+                StartRuntime(sudo, log);
                 return Fail(log, $"Impossibile creare {RemoteTmpDir} (exit {mkdir.Exit}).");
             }
 
@@ -131,6 +135,7 @@ public static class TcToolsDeployer
                 || remoteSize != fi.Length)
             {
                 Cleanup(sudo, log);
+                StartRuntime(sudo, log);
                 return Fail(log,
                     $"Upload incompleto: sul dispositivo {stat.Output.Trim()} byte " +
                     $"invece di {fi.Length}. Il dispositivo non è stato modificato.");
@@ -141,6 +146,7 @@ public static class TcToolsDeployer
             if (test.Exit != 0)
             {
                 Cleanup(sudo, log);
+                StartRuntime(sudo, log);
                 return Fail(log, "Archivio illeggibile o corrotto. Il dispositivo non è stato modificato.");
             }
 
@@ -157,6 +163,7 @@ public static class TcToolsDeployer
             if (backup.Exit != 0)
             {
                 Cleanup(sudo, log);
+                StartRuntime(sudo, log);
                 return Fail(log,
                     $"Backup di {CodesysDir} non riuscito (exit {backup.Exit}). " +
                     "Il dispositivo non è stato modificato.");
@@ -173,6 +180,7 @@ public static class TcToolsDeployer
                 var restore = Step(sudo, log,
                     $"rm -rf {CodesysDir}; if [ -e {BackupDir} ]; then mv {BackupDir} {CodesysDir}; fi; rm -rf {RemoteTmpDir}",
                     ShortTimeout);
+                if (restore.Exit == 0) StartRuntime(sudo, log);
                 return Fail(log, restore.Exit == 0
                     ? "Estrazione fallita: runtime ripristinato dal backup, nessun riavvio."
                     : "Estrazione fallita e RIPRISTINO NON RIUSCITO: il dispositivo richiede un intervento manuale.");
@@ -212,6 +220,12 @@ public static class TcToolsDeployer
     private static void Cleanup(SudoSession sudo, StringBuilder log)
     {
         Step(sudo, log, $"rm -rf {RemoteTmpDir}", ShortTimeout);
+    }
+
+    /// <summary>Riavvia il runtime fermato al passo 1, quando l'installazione non va avanti.</summary>
+    private static void StartRuntime(SudoSession sudo, StringBuilder log)
+    {
+        Step(sudo, log, "systemctl start codesys-control.service", ShortTimeout);
     }
 
     /// <summary>

@@ -47,7 +47,7 @@ namespace DeviceFinder2.ViewModels
         private async Task GetDeviceInfoAsync()
         {
             DeviceInfo = await RunSshAsync(
-                "uname -a; cat /proc/cpuinfo | grep 'Model name' | head -1; free -m; df -h /");
+                "uname -a; cat /proc/cpuinfo | grep -i 'model name' | head -1; free -m; df -h /");
         }
 
         [RelayCommand]
@@ -79,9 +79,10 @@ namespace DeviceFinder2.ViewModels
                 return "SSH not configured.";
             }
 
-            // This local copy lets the background task keep the device chosen at call time even if
-            // SetDevice or ClearDevice runs meanwhile.
+            // These local copies let the background task and the log line keep the device chosen
+            // at call time even if SetDevice or ClearDevice runs meanwhile.
             var device = _device;
+            var label  = DeviceLabel;
             IsBusy      = true;
             string result    = "";
             var    level     = LogLevel.Info;
@@ -104,7 +105,7 @@ namespace DeviceFinder2.ViewModels
 
             IsBusy = false;
             result = result.Trim();
-            LogHub.Append("Advanced", $"$ {command}\n{result}", level, DeviceLabel);
+            LogHub.Append("Advanced", $"$ {command}\n{result}", level, label);
             return result;
         }
 

@@ -475,8 +475,9 @@ public partial class JalvinexViewModel : ViewModelBase
     [RelayCommand]
     private async Task ProgramSerialNumberAsync()
     {
-        // A blank serial does nothing, and no status message is shown.
-        if (string.IsNullOrWhiteSpace(SerialNumber)) return;
+        // A blank serial, or another job still running, does nothing, and no status message is
+        // shown: RunSshAsync would clear that job's IsBusy.
+        if (string.IsNullOrWhiteSpace(SerialNumber) || IsBusy) return;
         (string result, LogLevel level) = await RunSshAsync($"set-serial-number {ShellQuote(SerialNumber)}");
         SetStatus(result, level);
     }
@@ -484,6 +485,7 @@ public partial class JalvinexViewModel : ViewModelBase
     [RelayCommand]
     private async Task ActivateJalvinexPortalAsync()
     {
+        if (IsBusy) return;
         (string result, LogLevel level) = await RunSshAsync("systemctl enable jalvinex-portal; systemctl start jalvinex-portal");
         SetStatus(result, level);
     }
@@ -637,6 +639,9 @@ public partial class JalvinexViewModel : ViewModelBase
             string dir = ToolRemoteDir;
             (bool ok, var artifacts, string error) =
                 await JalvinexFtpRepo.ListAsync(dir);
+            // The family changed while the folder was read: its list was already cleared, and the
+            // old folder's packages are not shown under the new family.
+            if (dir != ToolRemoteDir) return;
             // The list is emptied even when listing fails, so no stale entries from an earlier
             // folder stay selectable.
             ToolArtifacts.Clear();

@@ -52,9 +52,10 @@ public partial class ChangelogDialog : Window
         double scale = screen.Scaling > 0 ? screen.Scaling : 1.0;
         double screenW = screen.WorkingArea.Width / scale;
         double screenH = screen.WorkingArea.Height / scale;
-        // The upper bound stops MinWidth pushing the dialog past a small screen.
-        Width = Math.Clamp(screenW * ScreenFraction, MinWidth, screenW);
-        Height = Math.Clamp(screenH * ScreenFraction, MinHeight, screenH);
+        // The upper bound stops MinWidth pushing the dialog past a small screen; on a screen
+        // smaller than MinWidth the lower bound gives way, so Clamp never gets min > max.
+        Width = Math.Clamp(screenW * ScreenFraction, Math.Min(MinWidth, screenW), screenW);
+        Height = Math.Clamp(screenH * ScreenFraction, Math.Min(MinHeight, screenH), screenH);
         CenterOnOwner(screen, scale);
     }
 

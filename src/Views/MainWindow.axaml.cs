@@ -230,6 +230,7 @@ public partial class MainWindow : Window
         vm.AnomalyDetected    -= OnAnomalyDetected;
         vm.FirewallBlockDetected -= OnFirewallBlockDetected;
         vm.PLDevice.ToolNotInstalled -= OnToolNotInstalled;
+        vm.ResumeRecordingsAsked -= OnResumeRecordingsAsked;
 
         if (_settingsSubscribed is not null)
         {
@@ -513,11 +514,12 @@ public partial class MainWindow : Window
     // left to right.
     private int HeaderDisplayIndex(DataGridColumnHeader header)
     {
-        // Headers with zero width are dropped, so hidden columns such as the unlock or Rec column
-        // are not counted. Headers that cannot be translated sort last through double.MaxValue.
+        // Hidden headers (which keep their last width) and zero-width ones are dropped, so hidden
+        // columns such as the unlock or Rec column are not counted. Headers that cannot be
+        // translated sort last through double.MaxValue.
         var headers = DeviceGrid.GetVisualDescendants()
             .OfType<DataGridColumnHeader>()
-            .Where(h => h.Bounds.Width > 0)
+            .Where(h => h.IsVisible && h.Bounds.Width > 0)
             .OrderBy(GetHeaderX)
             .ToList();
         // Returns -1 when the tapped header is not among the rendered headers.
@@ -527,10 +529,12 @@ public partial class MainWindow : Window
             => h.TranslatePoint(default, DeviceGrid)?.X ?? double.MaxValue;
     }
 
+    // The index counts visible headers only, so it is looked up among the visible columns.
     private DataGridColumn? ColumnAt(int index)
     {
-        if (index < 0 || index >= DeviceGrid.Columns.Count) return null;
-        return DeviceGrid.Columns[index];
+        var visible = DeviceGrid.Columns.Where(c => c.IsVisible).OrderBy(c => c.DisplayIndex).ToList();
+        if (index < 0 || index >= visible.Count) return null;
+        return visible[index];
     }
 
     private static void AutoFitColumn(DataGridColumn col)

@@ -53,8 +53,11 @@ public partial class MetricsCleanupWindow : Window
         {
             // A file without a MAC, or of a device not in the list, has nothing to match it to.
             info.DeviceOnline = info.Mac != null && knownMacs.Contains(info.Mac);
-            // Only read here: it is refreshed when the window reloads the list.
-            info.IsRecording = MetricsRecorder.IsRecording(info.Mac);
+            // Only read here: it is refreshed when the window reloads the list. Only the file the
+            // recorder writes to counts, not the device's other files.
+            info.IsRecording = MetricsRecorder.IsRecording(info.Mac)
+                && string.Equals(MetricsRecorder.CsvPathFor(info.Mac), info.Path,
+                    StringComparison.OrdinalIgnoreCase);
             _all.Add(new MetricsFileRow { File = info });
         }
         ApplyView();

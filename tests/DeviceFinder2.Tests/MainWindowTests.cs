@@ -1,5 +1,10 @@
 using System.Text.Json.Nodes;
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Headless.XUnit;
 using Avalonia.VisualTree;
 using DeviceFinder2.Models;
@@ -67,11 +72,29 @@ public class MainWindowTests
         Assert.True(sel.IsVisible);
         var tab = window.FindControl<TabItem>("JalvinexTab")!;
         tab.IsSelected = true;
+        TestEnv.WaitUntil(() => false, 0.3);
+        vm.SshSettings.MetricsEnabled = false;
+        TestEnv.WaitUntil(() => false, 0.3);
 
         vm.Jalvinex.LockCommand.Execute(null);
         Assert.False(sel.IsVisible);
         var panel = (TabControl)tab.Parent!;
         Assert.True(((TabItem)panel.SelectedItem!).IsVisible);
+
+        // With the Sel and Rec columns hidden, a double-click on the Name header's right edge
+        // fits the Name column, not a hidden one.
+        var grid = window.FindControl<DataGrid>("DeviceGrid")!;
+        TestEnv.WaitUntil(() => false, 0.3);
+        var name = grid.GetVisualDescendants().OfType<DataGridColumnHeader>().Single(h => h.Content is DockPanel);
+        var edge = name.TranslatePoint(new Point(name.Bounds.Width - 3, 10), window)!.Value;
+        PointerPressedEventArgs? press = null;
+        window.AddHandler(InputElement.PointerPressedEvent, (_, e) => press = e, RoutingStrategies.Tunnel, true);
+        window.MouseDown(edge, MouseButton.Left);
+        window.MouseUp(edge, MouseButton.Left);
+        ((Interactive)press!.Source!).RaiseEvent(new TappedEventArgs(InputElement.DoubleTappedEvent, press));
+        TestEnv.WaitUntil(() => false, 0.3);
+        Assert.Equal(40, grid.Columns[1].Width.Value);
+        Assert.NotEqual(170, grid.Columns[2].Width.Value);
         // After a lock a new run starts from the beginning.
         for (int i = 0; i < 4; i++) vm.UnlockTapCommand.Execute(null);
         Assert.False(vm.Jalvinex.IsUnlocked);

@@ -23,6 +23,10 @@ public class StartupTests
             Assert.True(File.Exists(AppPaths.FamiliesFile));
             Assert.Null(vm.ConfigUpdate);
             Assert.Equal(new[] { BuildInfo.Version }, vm.ChangelogToShow.Select(s => s.Version));
+            // The welcome changelog opens also on a screen narrower than the dialog's minimum.
+            var changelog = new ChangelogDialog(vm.ChangelogToShow, isFirstRun: true) { MinWidth = 4000 };
+            changelog.Show();
+            changelog.Close();
 
             vm.SshSettings.Username = "df2dev";
             vm.SshSettings.Password = "secret";

@@ -21,9 +21,12 @@ public class ToolsTests
         Assert.Equal(new[] { "CODESYS_Runtime_PLX_4.10.0.tar.gz" }, vm.Jalvinex.ToolArtifacts.Select(a => a.Name));
         Assert.Equal("1 pacchetti disponibili.", vm.Jalvinex.ToolStatus);
 
+        // The family changes while the PLX folder is read again.
+        var reading = vm.Jalvinex.RefreshToolListCommand.ExecuteAsync(null);
         SshJobsTests.Row(vm, "plx-lab-01").IsSelected = false;
         SshJobsTests.Row(vm, "tc-lab-01").IsSelected = true;
         Assert.False(vm.Jalvinex.ToolFamilyIsPlx);
+        TestEnv.Await(reading);
         Assert.Empty(vm.Jalvinex.ToolArtifacts);      // another folder: the old list is gone
         TestEnv.Await(vm.Jalvinex.RefreshToolListCommand.ExecuteAsync(null));
         // Newest first, with size and date.
@@ -111,5 +114,7 @@ public class ToolsTests
         Assert.False(ok);
         Assert.Contains("Archivio illeggibile o corrotto. Il dispositivo non è stato modificato.", log);
         Assert.Equal(before, Version("plx-lab-01"));
+        // The runtime stopped at the start of the install runs again.
+        Assert.True(File.Exists(TestEnv.DeviceFile("plx-lab-01", "etc/df2/services/codesys-control.service.active")));
     }
 }
