@@ -137,6 +137,11 @@ public static class MetricsFiles
         }
     }
 
+    /// <summary>Whether the recorder is writing this very file, not another file of its device.</summary>
+    public static bool IsBeingRecorded(MetricsFileInfo file) =>
+        MetricsRecorder.IsRecording(file.Mac)
+        && string.Equals(MetricsRecorder.CsvPathFor(file.Mac), file.Path, StringComparison.OrdinalIgnoreCase);
+
     /// <summary>
     /// Removes every recording whose write time is older than <paramref name="months"/>
     /// months, skipping any file the recorder is still writing. Returns how many
@@ -156,9 +161,7 @@ public static class MetricsFiles
             // The recorder keeps an open handle on the file it is writing —
             // that one must survive every run, however old its write time
             // says it ought to be. The device's other, older files are purged.
-            if (MetricsRecorder.IsRecording(file.Mac)
-                && string.Equals(MetricsRecorder.CsvPathFor(file.Mac), file.Path,
-                    StringComparison.OrdinalIgnoreCase)) continue;
+            if (IsBeingRecorded(file)) continue;
             // Cleared so Delete does not refuse; the recorder check above has already decided the
             // file is not in use.
             file.IsRecording = false;

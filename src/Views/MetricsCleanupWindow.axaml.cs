@@ -55,9 +55,7 @@ public partial class MetricsCleanupWindow : Window
             info.DeviceOnline = info.Mac != null && knownMacs.Contains(info.Mac);
             // Only read here: it is refreshed when the window reloads the list. Only the file the
             // recorder writes to counts, not the device's other files.
-            info.IsRecording = MetricsRecorder.IsRecording(info.Mac)
-                && string.Equals(MetricsRecorder.CsvPathFor(info.Mac), info.Path,
-                    StringComparison.OrdinalIgnoreCase);
+            info.IsRecording = MetricsFiles.IsBeingRecorded(info);
             _all.Add(new MetricsFileRow { File = info });
         }
         ApplyView();
