@@ -289,12 +289,12 @@ public partial class MainWindow : Window
     private void OnJalvinexPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
         if (e.PropertyName == nameof(JalvinexViewModel.IsUnlocked)
-            && sender is JalvinexViewModel pix
+            && sender is JalvinexViewModel jalvinex
             && DeviceGrid.Columns.Count > 0)
         {
-            DeviceGrid.Columns[0].IsVisible = pix.IsUnlocked;
+            DeviceGrid.Columns[0].IsVisible = jalvinex.IsUnlocked;
             // A hidden tab stays selected in the TabControl: the panel goes back to the Device tab.
-            if (!pix.IsUnlocked && JalvinexTab.IsSelected) DeviceTab.IsSelected = true;
+            if (!jalvinex.IsUnlocked && JalvinexTab.IsSelected) DeviceTab.IsSelected = true;
         }
     }
 

@@ -72,7 +72,7 @@ public partial class MetricsHubWindow : Window
             Tabs.Items.Remove(tab);
         }
         view.DetachRequested -= OnDetachRequested;
-        MetricsViews.Detach(_owner ?? (Window)this, view);
+        MetricsViews.Detach(_owner ?? this, view);
         // Closes only when the detached view was the last tab; other tabs keep the hub open.
         if (Tabs.Items.Count == 0) Close();
     }
