@@ -278,8 +278,10 @@ public partial class MainViewModel : ViewModelBase, IDisposable
 
         // Moved in place, so an unchanged list raises no change and the selection stays. The grid
         // follows no Move: a row goes out and back in. A row going out (moved or hidden) makes the grid
-        // select a neighbour: the selection is put back without a new one.
+        // select a neighbour: the selection is put back without a new one. The flag goes back to
+        // what it was, so a rebuild around this one (ForceTableRefresh) stays guarded to its end.
         var selected = SelectedDevice;
+        var rebuilding = _rebuildingRows;
         _rebuildingRows = true;
         for (int i = 0; i < wanted.Count; i++)
         {
@@ -291,7 +293,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
         }
         while (VisibleDevices.Count > wanted.Count) VisibleDevices.RemoveAt(VisibleDevices.Count - 1);
         SelectedDevice = selected;
-        _rebuildingRows = false;
+        _rebuildingRows = rebuilding;
     }
 
     /// <summary>The text a column shows, which its filter matches.</summary>

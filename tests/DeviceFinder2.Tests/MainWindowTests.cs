@@ -164,6 +164,13 @@ public class MainWindowTests
         vm.SetFilter("name", null);
         vm.SetFilter("ip", "re:\\.1\\d*$");
         Assert.Equal(new[] { "beta", "gamma" }, Shown());
+        // A font change rebuilds the rows (the window's debounce calls ForceTableRefresh): the
+        // selected row stays selected and its anomaly is not shown again.
+        vm.SelectedDevice = vm.Devices.Single(d => d.Name == "gamma");
+        vm.ForceTableRefresh();
+        TestEnv.WaitUntil(() => false, 0.3);
+        Assert.Equal(1, anomalies);
+        Assert.Equal("gamma", ((Device)grid.SelectedItem!).Name);
         window.Close();
         vm.Dispose();
     }
